@@ -1,0 +1,213 @@
+// Stand-in for the Unity engine: cameras, frustum planes, command buffers, render textures and post-processing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
+    public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
+
+    public partial class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull;
+        public static CameraCallback onPostRender;
+
+        private readonly Dictionary<CameraEvent, List<CommandBuffer>> buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
+
+        public float depth { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; }
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public DepthTextureMode depthTextureMode { get; set; }
+        public bool useOcclusionCulling { get; set; } = true;
+        public int cullingMask { get; set; } = -1;
+        public float[] layerCullDistances { get; set; } = new float[32];
+        public bool layerCullSpherical { get; set; }
+        public OpaqueSortMode opaqueSortMode { get; set; }
+        public TransparencySortMode transparencySortMode { get; set; }
+        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
+
+        public float aspect
+        {
+            get => targetTexture != null ? (float)targetTexture.width / targetTexture.height
+                : Screen.width * rect.width / (Screen.height * rect.height);
+            set { }
+        }
+
+        public static Camera main => allCameras.FirstOrDefault(c => c.tag == "MainCamera");
+        public static Camera[] allCameras => Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
+        public static int allCamerasCount => allCameras.Length;
+
+        // Unity's CopyFrom also takes the other camera's transform and layer.
+        public void CopyFrom(Camera other)
+        {
+            depth = other.depth; targetTexture = other.targetTexture; orthographic = other.orthographic;
+            orthographicSize = other.orthographicSize; fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane;
+            farClipPlane = other.farClipPlane; rect = other.rect; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
+            renderingPath = other.renderingPath; allowHDR = other.allowHDR; allowMSAA = other.allowMSAA;
+            depthTextureMode = other.depthTextureMode; useOcclusionCulling = other.useOcclusionCulling; cullingMask = other.cullingMask;
+            layerCullDistances = (float[])other.layerCullDistances.Clone(); layerCullSpherical = other.layerCullSpherical;
+            opaqueSortMode = other.opaqueSortMode; transparencySortMode = other.transparencySortMode; stereoTargetEye = other.stereoTargetEye;
+            transform.position = other.transform.position;
+            transform.rotation = other.transform.rotation;
+            gameObject.layer = other.gameObject.layer;
+        }
+
+        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
+        {
+            if (!buffers.TryGetValue(evt, out var list)) buffers[evt] = list = new List<CommandBuffer>();
+            list.Add(buffer);
+        }
+
+        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer)
+        {
+            if (buffers.TryGetValue(evt, out var list)) list.Remove(buffer);
+        }
+
+        public void RemoveCommandBuffers(CameraEvent evt) => buffers.Remove(evt);
+        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
+        public int commandBufferCount => buffers.Values.Sum(l => l.Count);
+
+        public Ray ViewportPointToRay(Vector3 pos)
+        {
+            var t = transform;
+            if (orthographic)
+                return new Ray(t.position + t.right * ((pos.x * 2f - 1f) * orthographicSize * aspect) + t.up * ((pos.y * 2f - 1f) * orthographicSize), t.forward);
+            float h = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            return new Ray(t.position, t.forward + t.right * ((pos.x * 2f - 1f) * h * aspect) + t.up * ((pos.y * 2f - 1f) * h));
+        }
+    }
+
+    public static partial class GeometryUtility
+    {
+        public static Plane[] CalculateFrustumPlanes(Camera camera)
+        {
+            var planes = new Plane[6];
+            CalculateFrustumPlanes(camera, planes);
+            return planes;
+        }
+
+        // Left, right, bottom, top, near, far; normals point into the frustum.
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
+        {
+            var t = camera.transform;
+            Vector3 p = t.position, f = t.forward, u = t.up, r = t.right;
+            if (camera.orthographic)
+            {
+                float h = camera.orthographicSize, w = h * camera.aspect;
+                planes[0] = new Plane(r, p - r * w);
+                planes[1] = new Plane(-r, p + r * w);
+                planes[2] = new Plane(u, p - u * h);
+                planes[3] = new Plane(-u, p + u * h);
+            }
+            else
+            {
+                float h = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad), w = h * camera.aspect;
+                planes[0] = Side(p, f, u, f - r * w);
+                planes[1] = Side(p, f, u, f + r * w);
+                planes[2] = Side(p, f, r, f - u * h);
+                planes[3] = Side(p, f, r, f + u * h);
+            }
+            planes[4] = new Plane(f, p + f * camera.nearClipPlane);
+            planes[5] = new Plane(-f, p + f * camera.farClipPlane);
+        }
+
+        private static Plane Side(Vector3 p, Vector3 forward, Vector3 along, Vector3 edge)
+        {
+            var n = Vector3.Cross(along, edge).normalized;
+            return new Plane(Vector3.Dot(n, forward) < 0f ? -n : n, p);
+        }
+    }
+
+    public class RenderTexture : Object
+    {
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public int width { get; set; }
+        public int height { get; set; }
+        public void Release() { }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum CameraEvent
+    {
+        BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer,
+        BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque,
+        BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha,
+        BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares
+    }
+    public enum OpaqueSortMode { Default = 0, FrontToBack = 1, NoDistanceSort = 2 }
+    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Vulkan = 21 }
+
+    public class CommandBuffer
+    {
+        private readonly List<string> commands = new List<string>();
+        public string name { get; set; } = "";
+        // A recorded command is counted as a fixed-size entry.
+        public int sizeInBytes => commands.Count * 16;
+        public void Clear() => commands.Clear();
+        public void SetGlobalFloat(string property, float value) => commands.Add("SetGlobalFloat " + property + " " + value);
+    }
+}
+
+namespace UnityEngine.Rendering.PostProcessing
+{
+    public sealed class PostProcessResources : Object { }
+
+    public sealed class Fog
+    {
+        public bool enabled = true;
+        public bool excludeSkybox = true;
+    }
+
+    public sealed class PostProcessLayer : MonoBehaviour
+    {
+        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
+
+        public Transform volumeTrigger;
+        public LayerMask volumeLayer;
+        public bool stopNaNPropagation = true;
+        public bool finalBlitToCameraTarget;
+        public Antialiasing antialiasingMode;
+        public Fog fog = new Fog();
+        [SerializeField] private PostProcessResources m_Resources;
+
+        public void Init(PostProcessResources resources)
+        {
+            if (resources != null) m_Resources = resources;
+        }
+    }
+}
+
+namespace Unity.Rendering
+{
+    public static class FrustumPlanes
+    {
+        // Kept out of line so a patch on it takes effect for every caller.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void BuildSoaPlanePackets(UnityEngine.Camera cam, UnityEngine.Plane[] planes) =>
+            UnityEngine.GeometryUtility.CalculateFrustumPlanes(cam, planes);
+    }
+}
