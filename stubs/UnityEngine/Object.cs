@@ -139,9 +139,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
+            destroyed = true;
             foreach (Transform child in transform.Children.ToList()) child.gameObject.DestroyNow();
             foreach (var c in components.ToList()) c.DestroyNow();
-            destroyed = true;
             transform.parent = null;
             All.Remove(this);
         }
