@@ -34,8 +34,7 @@ namespace BepInEx.Bootstrap
         // Loads every assembly under the plugins folder and adds each [BepInPlugin] class to the manager object.
         public static void Start()
         {
-            var found = new List<PluginInfo>();
-            var types = new Dictionary<PluginInfo, Type>();
+            var found = new List<(PluginInfo info, Type type)>();
             foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
                 Type[] all;
@@ -46,16 +45,14 @@ namespace BepInEx.Bootstrap
                 {
                     var meta = t.GetCustomAttribute<BepInPlugin>();
                     if (meta == null || t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
-                    var info = new PluginInfo { Metadata = meta, Location = dll };
-                    found.Add(info);
-                    types[info] = t;
+                    found.Add((new PluginInfo { Metadata = meta, Location = dll }, t));
                 }
             }
             Log.LogInfo($"{found.Count} plugin{(found.Count == 1 ? "" : "s")} to load");
 
             ManagerObject = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
-            foreach (var info in found)
+            foreach (var (info, type) in found)
             {
                 if (PluginInfos.ContainsKey(info.Metadata.GUID))
                 {
@@ -64,7 +61,7 @@ namespace BepInEx.Bootstrap
                 }
                 Log.LogInfo($"Loading [{info}]");
                 PluginInfos[info.Metadata.GUID] = info;
-                try { info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(types[info]); }
+                try { info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type); }
                 catch (Exception e)
                 {
                     PluginInfos.Remove(info.Metadata.GUID);

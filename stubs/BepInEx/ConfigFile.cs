@@ -145,23 +145,23 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        private T value;
+        private T typed;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, typeof(T), defaultValue, description)
         {
-            value = Clamp(defaultValue);
+            typed = Clamp(defaultValue);
         }
 
         // Setting a different value saves the file.
         public T Value
         {
-            get => value;
+            get => typed;
             set
             {
                 value = Clamp(value);
-                if (Equals(this.value, value)) return;
-                this.value = value;
+                if (Equals(typed, value)) return;
+                typed = value;
                 ConfigFile.Save();
             }
         }
