@@ -43,11 +43,13 @@ namespace UnityEngine
         public TransparencySortMode transparencySortMode { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
 
+        // A set aspect stays, as in Unity.
+        private float? setAspect;
         public float aspect
         {
-            get => targetTexture != null ? (float)targetTexture.width / targetTexture.height
-                : Screen.width * rect.width / (Screen.height * rect.height);
-            set { }
+            get => setAspect ?? (targetTexture != null ? (float)targetTexture.width / targetTexture.height
+                : Screen.width * rect.width / (Screen.height * rect.height));
+            set => setAspect = value;
         }
 
         public static Camera main => allCameras.FirstOrDefault(c => c.tag == "MainCamera");
