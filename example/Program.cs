@@ -21,7 +21,7 @@ Chainloader.Initialize(game);
 Chainloader.Start();
 
 Console.WriteLine("-- the game opens a board");
-TaleSpireHost.EnterBoard("campaign-1", "board-1");
+TaleSpireHost.EnterBoard("5d3c1f0a-campaign", "9b27e4c8-board");
 TaleSpireHost.SetGm(true);
 for (int x = -6; x < 6; x++)
     for (int z = -6; z < 6; z++)

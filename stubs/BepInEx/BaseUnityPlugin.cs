@@ -35,7 +35,6 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string GameRootPath { get; internal set; }
         public static string BepInExRootPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
         public static string PluginPath { get; internal set; }

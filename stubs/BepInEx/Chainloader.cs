@@ -12,14 +12,12 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
 
         internal static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         // Sets the paths under the game folder, creates the folders and starts a fresh LogOutput.log.
         public static void Initialize(string gameRootPath)
         {
-            Paths.GameRootPath = gameRootPath;
             Paths.BepInExRootPath = Path.Combine(gameRootPath, "BepInEx");
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
             Paths.PluginPath = Path.Combine(Paths.BepInExRootPath, "plugins");
@@ -27,7 +25,6 @@ namespace BepInEx.Bootstrap
             Directory.CreateDirectory(Paths.PluginPath);
             File.WriteAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), "");
             PluginInfos.Clear();
-            ManagerObject = null;
             Log.LogMessage("Chainloader ready");
         }
 
@@ -50,8 +47,8 @@ namespace BepInEx.Bootstrap
             }
             Log.LogInfo($"{found.Count} plugin{(found.Count == 1 ? "" : "s")} to load");
 
-            ManagerObject = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             foreach (var (info, type) in found)
             {
                 if (PluginInfos.ContainsKey(info.Metadata.GUID))
@@ -61,7 +58,7 @@ namespace BepInEx.Bootstrap
                 }
                 Log.LogInfo($"Loading [{info}]");
                 PluginInfos[info.Metadata.GUID] = info;
-                try { info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type); }
+                try { info.Instance = (BaseUnityPlugin)manager.AddComponent(type); }
                 catch (Exception e)
                 {
                     PluginInfos.Remove(info.Metadata.GUID);

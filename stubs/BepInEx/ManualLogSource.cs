@@ -14,7 +14,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Write("Warning", data);
         public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
         // BepInEx's line format; the disk log exists once the chain loader has set the paths.
         private void Write(string level, object data)

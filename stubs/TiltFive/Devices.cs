@@ -8,8 +8,7 @@ namespace TiltFive
     {
         internal class Seat
         {
-            public ulong Handle;
-            public bool Glasses, GlassesTracked, Wand, WandTracked;
+            public bool Glasses, Wand;
             public Vector3 GlassesPos, WandPos;   // metres, relative to the seat's game board
             public Quaternion GlassesRot = Quaternion.identity, WandRot = Quaternion.identity;
             public float Trigger;
@@ -19,17 +18,16 @@ namespace TiltFive
         }
 
         static readonly Seat[] seats = { new Seat(), new Seat(), new Seat(), new Seat(), new Seat() };
-        static ulong lastHandle;
 
         public static readonly List<(PlayerIndex player, float amplitude, float duration)> Impulses = new List<(PlayerIndex, float, float)>();
 
-        // Glasses and right wand connected and tracked, glasses looking at the board centre, wand pointing ahead 30 degrees down.
+        // Glasses and right wand connected (and so tracked), glasses looking at the board centre, wand pointing ahead 30 degrees down.
         public static void Connect(PlayerIndex p)
         {
             var eye = new Vector3(0f, 0.45f, -0.55f);
             seats[(int)p] = new Seat
             {
-                Handle = ++lastHandle, Glasses = true, GlassesTracked = true, Wand = true, WandTracked = true,
+                Glasses = true, Wand = true,
                 GlassesPos = eye, GlassesRot = Quaternion.LookRotation(-eye),
                 WandPos = new Vector3(0f, 0.25f, -0.35f), WandRot = Quaternion.Euler(30f, 0f, 0f)
             };
@@ -39,33 +37,10 @@ namespace TiltFive
 
         public static void DropGlasses(PlayerIndex p) => seats[(int)p].Glasses = false;
 
-        public static void DropWand(PlayerIndex p) => seats[(int)p].Wand = false;
-
-        public static void SetTracking(PlayerIndex p, bool glasses, bool wand)
-        {
-            seats[(int)p].GlassesTracked = glasses;
-            seats[(int)p].WandTracked = wand;
-        }
-
-        public static void SetGlassesPose(PlayerIndex p, Vector3 metres, Quaternion rotation)
-        {
-            seats[(int)p].GlassesPos = metres;
-            seats[(int)p].GlassesRot = rotation;
-        }
-
         public static void SetWandPose(PlayerIndex p, Vector3 metres, Quaternion rotation)
         {
             seats[(int)p].WandPos = metres;
             seats[(int)p].WandRot = rotation;
-        }
-
-        // Turns the wand where it stands so it aims at a world point.
-        public static void PointWandAt(PlayerIndex p, Vector3 worldPoint)
-        {
-            Seat s = seats[(int)p];
-            GameBoard b = BoardOf(p);
-            Quaternion board = b ? b.transform.rotation : Quaternion.identity;
-            s.WandRot = Quaternion.Inverse(board) * Quaternion.LookRotation(worldPoint - ToWorld(p, s.WandPos, s.WandRot).position);
         }
 
         public static void SetTrigger(PlayerIndex p, float value) => seats[(int)p].Trigger = value;
@@ -84,7 +59,6 @@ namespace TiltFive
         {
             for (int i = 0; i < seats.Length; i++) seats[i] = new Seat();
             Impulses.Clear();
-            lastHandle = 0;
             NativePlugin.Unloaded = false;
         }
 

@@ -10,23 +10,22 @@ namespace TiltFive
 
         public static bool TryGetGlassesHandle(PlayerIndex playerIndex, out GlassesHandle glassesHandle)
         {
-            Devices.Seat s = Devices.At(playerIndex);
-            glassesHandle = s.Glasses ? new GlassesHandle(s.Handle) : default;
-            return s.Glasses;
+            glassesHandle = default;
+            return Devices.At(playerIndex).Glasses;
         }
     }
 
     public static class Glasses
     {
-        public static bool IsTracked(PlayerIndex playerIndex) => Devices.At(playerIndex).Glasses && Devices.At(playerIndex).GlassesTracked;
+        // Connected glasses are always tracked here.
+        public static bool IsTracked(PlayerIndex playerIndex) => Devices.At(playerIndex).Glasses;
 
-        // World pose of the glasses; false while they are absent or untracked.
+        // World pose of the glasses; false while they are absent.
         public static bool TryGetPose(PlayerIndex playerIndex, out Pose pose)
         {
             Devices.Seat s = Devices.At(playerIndex);
-            bool ok = s.Glasses && s.GlassesTracked;
-            pose = ok ? Devices.ToWorld(playerIndex, s.GlassesPos, s.GlassesRot) : default;
-            return ok;
+            pose = s.Glasses ? Devices.ToWorld(playerIndex, s.GlassesPos, s.GlassesRot) : default;
+            return s.Glasses;
         }
 
         public static Camera GetLeftEye(PlayerIndex playerIndex) => TiltFiveManager2.current ? TiltFiveManager2.current.EyeOf(playerIndex, true) : null;
@@ -43,7 +42,8 @@ namespace TiltFive
             return true;
         }
 
-        public static bool IsTracked(ControllerIndex controllerIndex, PlayerIndex playerIndex) => Devices.WandOf(controllerIndex, playerIndex)?.WandTracked ?? false;
+        // A connected wand is always tracked here.
+        public static bool IsTracked(ControllerIndex controllerIndex, PlayerIndex playerIndex) => Devices.WandOf(controllerIndex, playerIndex) != null;
 
         // The host's wand pose is the aim point; the wand's length is not modelled, so every position is that point.
         public static Vector3 GetPosition(ControllerIndex controllerIndex, ControllerPosition controllerPosition, PlayerIndex playerIndex)
@@ -68,7 +68,7 @@ namespace TiltFive
 
     public static class Input
     {
-        public enum WandButton { System, One, Two, Y, B, A, X, Z, T5, Three, Stick }
+        public enum WandButton { One = 1, T5 = 8 }
 
         public static float GetTrigger(ControllerIndex controllerIndex, PlayerIndex playerIndex) => Devices.WandOf(controllerIndex, playerIndex)?.Trigger ?? 0f;
 

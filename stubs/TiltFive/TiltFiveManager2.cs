@@ -14,11 +14,7 @@ namespace TiltFive
 
     public class GameBoardSettings { public GameBoard currentGameBoard; }
 
-    public class SpectatorSettings
-    {
-        public Camera spectatorCamera;
-        public PlayerIndex spectatedPlayer = PlayerIndex.One;
-    }
+    public class SpectatorSettings { public Camera spectatorCamera; }
 
     public class GraphicsSettings { public bool matchFrameRateToGlassesCapability = true; }
 
@@ -32,7 +28,7 @@ namespace TiltFive
 
         internal static TiltFiveManager2 current;
 
-        // Indexed by PlayerIndex; 0 (None) stays empty.
+        // Indexed by PlayerIndex; 0 stays empty.
         readonly GameObject[] players = new GameObject[5];
         readonly Camera[] lefts = new Camera[5], rights = new Camera[5];
         readonly List<SplitStereoCamera> splits = new List<SplitStereoCamera>();
@@ -58,7 +54,6 @@ namespace TiltFive
 
         void Update()
         {
-            if (graphicsSettings.matchFrameRateToGlassesCapability) Application.targetFrameRate = 60;
             for (int i = 1; i <= 4; i++)
             {
                 var p = (PlayerIndex)i;
@@ -79,9 +74,7 @@ namespace TiltFive
             splitsOn = spectator;
             for (int i = 1; i <= served; i++)
             {
-                var s = spectator.gameObject.AddComponent<SplitStereoCamera>();
-                s.playerIndex = (PlayerIndex)i;
-                splits.Add(s);
+                splits.Add(spectator.gameObject.AddComponent<SplitStereoCamera>());
             }
         }
 

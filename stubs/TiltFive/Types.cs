@@ -3,19 +3,15 @@ using UnityEngine;
 
 namespace TiltFive
 {
-    public enum PlayerIndex { None = 0, One = 1, Two = 2, Three = 3, Four = 4 }
+    public enum PlayerIndex { One = 1, Two = 2, Three = 3, Four = 4 }
 
-    public enum ControllerIndex { Right, Left }
+    public enum ControllerIndex { Right }
 
-    public enum ControllerPosition { Grip, Fingertips, Aim }
+    public enum ControllerPosition { Aim = 2 }
 
-    public enum ServiceCompatibility { Unknown, Compatible, Incompatible }
+    public enum ServiceCompatibility { Compatible = 1 }
 
-    public struct GlassesHandle
-    {
-        internal readonly ulong Id;
-        internal GlassesHandle(ulong id) { Id = id; }
-    }
+    public struct GlassesHandle { }
 
     // The board the glasses see the scene on; localScale is world units per metre of real table.
     public class GameBoard : MonoBehaviour
@@ -24,8 +20,5 @@ namespace TiltFive
     }
 
     // Shows a player's eye picture on the camera it sits on (nothing is drawn here).
-    public class SplitStereoCamera : MonoBehaviour
-    {
-        public PlayerIndex playerIndex;
-    }
+    public class SplitStereoCamera : MonoBehaviour { }
 }

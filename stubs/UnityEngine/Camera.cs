@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: cameras, frustum planes, command buffers, render textures and post-processing.
+// Stand-in for the Unity engine: cameras, frustum planes and the box test (GeometryUtility), command buffers, render textures and post-processing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,13 +7,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
-    public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum RenderingPath { UsePlayerSettings = -1 }
+    public enum DepthTextureMode { }
+    public enum TransparencySortMode { }
+    public enum StereoTargetEyeMask { None = 0, Both = 3 }
 
-    public partial class Camera : Behaviour
+    public class Camera : Behaviour
     {
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
@@ -54,7 +54,6 @@ namespace UnityEngine
 
         public static Camera main => allCameras.FirstOrDefault(c => c.tag == "MainCamera");
         public static Camera[] allCameras => Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         // Unity's CopyFrom also takes the other camera's transform and layer.
         public void CopyFrom(Camera other)
@@ -82,22 +81,26 @@ namespace UnityEngine
             if (buffers.TryGetValue(evt, out var list)) list.Remove(buffer);
         }
 
-        public void RemoveCommandBuffers(CameraEvent evt) => buffers.Remove(evt);
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
         public int commandBufferCount => buffers.Values.Sum(l => l.Count);
 
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            var t = transform;
-            if (orthographic)
-                return new Ray(t.position + t.right * ((pos.x * 2f - 1f) * orthographicSize * aspect) + t.up * ((pos.y * 2f - 1f) * orthographicSize), t.forward);
-            float h = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            return new Ray(t.position, t.forward + t.right * ((pos.x * 2f - 1f) * h * aspect) + t.up * ((pos.y * 2f - 1f) * h));
-        }
     }
 
-    public static partial class GeometryUtility
+    public static class GeometryUtility
     {
+        // True when the box is inside or crosses every plane (normals point into the kept side).
+        public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
+        {
+            Vector3 c = bounds.center, e = bounds.extents;
+            foreach (var p in planes)
+            {
+                Vector3 n = p.normal;
+                float r = Math.Abs(n.x) * e.x + Math.Abs(n.y) * e.y + Math.Abs(n.z) * e.z;
+                if (p.GetDistanceToPoint(c) + r < 0f) return false;
+            }
+            return true;
+        }
+
         public static Plane[] CalculateFrustumPlanes(Camera camera)
         {
             var planes = new Plane[6];
@@ -140,9 +143,8 @@ namespace UnityEngine
     public class RenderTexture : Object
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-        public int width { get; set; }
-        public int height { get; set; }
-        public void Release() { }
+        public int width { get; }
+        public int height { get; }
     }
 }
 
@@ -155,22 +157,19 @@ namespace UnityEngine.Rendering
         BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha,
         BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares
     }
-    public enum OpaqueSortMode { Default = 0, FrontToBack = 1, NoDistanceSort = 2 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Vulkan = 21 }
+    public enum OpaqueSortMode { }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum LightProbeUsage { BlendProbes = 1 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off = 0 }
+    public enum CompareFunction { Always = 8 }
+    public enum GraphicsDeviceType { Null = 4 }
 
     public class CommandBuffer
     {
-        private readonly List<string> commands = new List<string>();
         public string name { get; set; } = "";
-        // A recorded command is counted as a fixed-size entry.
-        public int sizeInBytes => commands.Count * 16;
-        public void Clear() => commands.Clear();
-        public void SetGlobalFloat(string property, float value) => commands.Add("SetGlobalFloat " + property + " " + value);
+        // No commands are recorded in the stand-in, so a buffer holds nothing.
+        public int sizeInBytes => 0;
     }
 }
 
@@ -178,15 +177,11 @@ namespace UnityEngine.Rendering.PostProcessing
 {
     public sealed class PostProcessResources : Object { }
 
-    public sealed class Fog
-    {
-        public bool enabled = true;
-        public bool excludeSkybox = true;
-    }
+    public sealed class Fog { }
 
     public sealed class PostProcessLayer : MonoBehaviour
     {
-        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
+        public enum Antialiasing { None }
 
         public Transform volumeTrigger;
         public LayerMask volumeLayer;
@@ -194,7 +189,7 @@ namespace UnityEngine.Rendering.PostProcessing
         public bool finalBlitToCameraTarget;
         public Antialiasing antialiasingMode;
         public Fog fog = new Fog();
-        [SerializeField] private PostProcessResources m_Resources;
+        private PostProcessResources m_Resources;
 
         public void Init(PostProcessResources resources)
         {

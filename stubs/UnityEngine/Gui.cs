@@ -3,32 +3,23 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class GUIStyleState
-    {
-        public Color textColor { get; set; } = Color.white;
-    }
-
     public class GUIStyle
     {
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             alignment = other.alignment; fontSize = other.fontSize; wordWrap = other.wordWrap; richText = other.richText;
-            normal = new GUIStyleState { textColor = other.normal.textColor };
         }
 
         public TextAnchor alignment { get; set; }
         public int fontSize { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; }
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
     }
 
     public class GUISkin
     {
         public GUIStyle box { get; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
-        public GUIStyle label { get; } = new GUIStyle { wordWrap = true };
-        public GUIStyle button { get; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
     }
 
     public static class GUI
@@ -84,10 +75,7 @@ namespace UnityEngine
             return value;
         }
 
-        public static void Box(Rect position, string text) => Text(text);
         public static void Box(Rect position, string text, GUIStyle style) => Text(text);
-        public static void Label(Rect position, string text) => Text(text);
-        public static bool Button(Rect position, string text) => Clicked(text);
         public static void DragWindow(Rect position) { }
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)

@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine: the frame loop the host steps, time, application, logging and the host's controls.
+// Stand-in for the Unity engine: the frame loop the host steps, time, application, the logger's switches and the host's controls.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Rendering;
@@ -12,10 +11,7 @@ namespace UnityEngine
     {
         public class Draw
         {
-            public Mesh Mesh;
-            public Material Material;
             public Camera Camera;
-            public int Frame;
         }
 
         public class Render
@@ -28,7 +24,7 @@ namespace UnityEngine
 
         public static float DeltaTime = 1f / 60f;
         public static string SceneName = "SampleScene";
-        public static string DataPath = "", Version = "1.0", ProductName = "Game";
+        public static string DataPath = "", Version = "1.0";
         public static bool NewInputSystemOnly = true, KeyboardPresent = true;
         public static readonly List<Draw> Draws = new List<Draw>();
         public static readonly List<Render> Renders = new List<Render>();
@@ -47,9 +43,8 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = DeltaTime;
-            Time.deltaTime = DeltaTime * Time.timeScale;
             Time.unscaledTime += DeltaTime;
-            Time.time += Time.deltaTime;
+            Time.time += DeltaTime;
             Draws.Clear();
             Renders.Clear();
 
@@ -125,10 +120,6 @@ namespace UnityEngine
                     until = Time.unscaledTime + w.Seconds;
                     co.Waiting = () => Time.unscaledTime < until;
                     break;
-                case WaitForSeconds w:
-                    until = Time.time + w.Seconds;
-                    co.Waiting = () => Time.time < until;
-                    break;
                 default:
                     int frame = Time.frameCount;
                     co.Waiting = () => Time.frameCount == frame;
@@ -173,17 +164,13 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Reset()
         {
-            time = unscaledTime = deltaTime = unscaledDeltaTime = 0f;
+            time = unscaledTime = unscaledDeltaTime = 0f;
             frameCount = 0;
-            timeScale = 1f;
         }
     }
 
@@ -192,18 +179,11 @@ namespace UnityEngine
         public static event Action quitting;
         public static string dataPath => Host.DataPath;
         public static string version => Host.Version;
-        public static string productName => Host.ProductName;
         public static string unityVersion => "2021.3.0f1";
-        public static bool isPlaying => true;
-        public static int targetFrameRate { get; set; } = -1;
 
         public static void Quit() => quitting?.Invoke();
 
-        internal static void Reset()
-        {
-            quitting = null;
-            targetFrameRate = -1;
-        }
+        internal static void Reset() => quitting = null;
     }
 
     public static class SystemInfo
@@ -218,33 +198,23 @@ namespace UnityEngine
         public static int height => 1080;
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Log = 3 }
 
     public interface ILogger
     {
         bool logEnabled { get; set; }
         LogType filterLogType { get; set; }
-        void Log(LogType logType, object message);
     }
 
+    // Nothing logs through Unity here, so the logger only holds its switches.
     public class Logger : ILogger
     {
         public bool logEnabled { get; set; } = true;
         public LogType filterLogType { get; set; } = LogType.Log;
-
-        public void Log(LogType logType, object message)
-        {
-            // Unity's filter lets a type through when it is at or above the filter's severity.
-            if (logEnabled && (logType == LogType.Exception || logType <= filterLogType))
-                Console.WriteLine("[unity " + logType + "] " + message);
-        }
     }
 
     public static class Debug
     {
         public static ILogger unityLogger { get; } = new Logger();
-        public static void Log(object message) => unityLogger.Log(LogType.Log, message);
-        public static void LogWarning(object message) => unityLogger.Log(LogType.Warning, message);
-        public static void LogError(object message) => unityLogger.Log(LogType.Error, message);
     }
 }

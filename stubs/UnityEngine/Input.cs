@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Home = 278, End = 279, PageUp = 280, PageDown = 281, F1 = 282, F2 = 283, F3 = 284, F9 = 290, F10 = 291, F11 = 292 }
+    public enum KeyCode { Home = 278, End = 279, PageUp = 280, PageDown = 281, F2 = 283, F3 = 284, F9 = 290, F10 = 291, F11 = 292 }
 
     public static class Input
     {
@@ -31,7 +31,7 @@ namespace UnityEngine
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None = 0, Home = 68, End = 69, PageDown = 70, PageUp = 71, F1 = 94, F2 = 95, F3 = 96, F9 = 102, F10 = 103, F11 = 104 }
+    public enum Key { None = 0, Home = 68, End = 69, PageDown = 70, PageUp = 71, F2 = 95, F3 = 96, F9 = 102, F10 = 103, F11 = 104 }
 
     public class Keyboard
     {

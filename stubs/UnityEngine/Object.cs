@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
@@ -18,10 +18,7 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
-    public partial class Object
+    public class Object
     {
         private static int nextId;
         private readonly int id = ++nextId;
@@ -30,7 +27,6 @@ namespace UnityEngine
 
         public virtual string name { get => ownName; set => ownName = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
 
         internal static bool IsNull(Object o) => (object)o == null || o.destroyed;
         public static implicit operator bool(Object o) => !IsNull(o);
@@ -38,11 +34,9 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // Unity destroys at the end of the frame; DestroyImmediate does it now.
         public static void Destroy(Object obj) { if (!IsNull(obj)) Host.PendingDestroy.Add(obj); }
-        public static void Destroy(Object obj, float t) => Destroy(obj);
         public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) obj.DestroyNow(); }
         internal virtual void DestroyNow() { destroyed = true; }
 
@@ -59,7 +53,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
-    public partial class GameObject : Object
+    public class GameObject : Object
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
@@ -70,14 +64,12 @@ namespace UnityEngine
         public int layer { get; set; }
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name, params Type[] components)
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform { gameObject = this };
-            this.components.Add(transform);
+            components.Add(transform);
             All.Add(this);
-            foreach (var t in components) AddComponent(t);
         }
 
         internal IEnumerable<T> Found<T>() where T : Object
@@ -147,12 +139,12 @@ namespace UnityEngine
         }
     }
 
-    public partial class Component : Object
+    public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
@@ -171,7 +163,7 @@ namespace UnityEngine
         internal virtual void OnRemoved() { }
     }
 
-    public partial class Behaviour : Component
+    public class Behaviour : Component
     {
         private bool isEnabled = true;
         internal bool awoken, notified;
@@ -204,18 +196,13 @@ namespace UnityEngine
         internal IEnumerator Routine;
         internal Func<bool> Waiting;
     }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
-    }
     public class WaitForSecondsRealtime : YieldInstruction
     {
         internal readonly float Seconds;
         public WaitForSecondsRealtime(float time) { Seconds = time; }
     }
 
-    public partial class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> All = new List<MonoBehaviour>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
@@ -241,32 +228,26 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopAllCoroutines() => Host.Coroutines.RemoveAll(c => c.Owner == this);
-
         public void Invoke(string methodName, float time) => Host.Invokes.Add((this, methodName, Time.time + time));
-        public void CancelInvoke() => Host.Invokes.RemoveAll(i => i.Item1 == this);
     }
 
-    public partial class Transform : Component
+    public class Transform : Component
     {
         private Transform parentTransform;
+        private Quaternion localRotation = Quaternion.identity;
         internal readonly List<Transform> Children = new List<Transform>();
 
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent
         {
             get => parentTransform;
-            set => SetParent(value);
+            set => SetParent(value, true);
         }
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
@@ -296,7 +277,7 @@ namespace UnityEngine
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -315,8 +296,6 @@ namespace UnityEngine
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
     }
 

@@ -5,27 +5,18 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left, Center, Right }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, LowerLeft, LowerCenter }
+    public enum TextAlignment { Left, Center }
 
-    public partial class Renderer : Component
+    public class Renderer : Component
     {
-        private MaterialPropertyBlock block = new MaterialPropertyBlock();
-        private Material instance;
-
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material material
-        {
-            get => instance ?? (instance = sharedMaterial = sharedMaterial == null ? null : new Material(sharedMaterial));
-            set => instance = sharedMaterial = value;
-        }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties.Copy();
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(block);
+        // Nothing is drawn, so the block's values are not kept.
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public class MeshRenderer : Renderer { }
@@ -33,7 +24,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh ?? (sharedMesh = new Mesh()); set => sharedMesh = value; }
     }
 
     public class LineRenderer : Renderer
@@ -45,7 +35,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float widthMultiplier { get; set; } = 1f;
-        public Gradient colorGradient { get; set; } = new Gradient();
         public int positionCount
         {
             get => points.Length;
@@ -105,107 +94,47 @@ namespace UnityEngine
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
     }
 
+    // Nothing is drawn, so shader properties set on a material or block are not kept.
     public class Material : Object
     {
-        private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-
-        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-        public Material(Material source) : this(source.shader)
-        {
-            foreach (var kv in source.floats) floats[kv.Key] = kv.Value;
-            foreach (var kv in source.colors) colors[kv.Key] = kv.Value;
-            renderQueue = source.renderQueue;
-        }
-
-        public Shader shader { get; set; }
+        public Material(Shader shader) { name = shader?.name ?? ""; }
         public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public void SetInt(string name, int value) => floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
-        public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : Color.white;
+        public void SetInt(string name, int value) { }
     }
 
     public sealed class MaterialPropertyBlock
     {
-        private Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        private Dictionary<int, float> floats = new Dictionary<int, float>();
-
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var c) ? c : default(Color);
-        public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
-        public void Clear() { colors.Clear(); floats.Clear(); }
-        public bool isEmpty => colors.Count == 0 && floats.Count == 0;
-
-        internal MaterialPropertyBlock Copy()
-        {
-            var copy = new MaterialPropertyBlock();
-            copy.CopyFrom(this);
-            return copy;
-        }
-
-        internal void CopyFrom(MaterialPropertyBlock other)
-        {
-            colors = new Dictionary<int, Color>(other.colors);
-            floats = new Dictionary<int, float>(other.floats);
-        }
+        public void SetColor(string name, Color value) { }
     }
 
+    // Nothing is drawn, so a mesh keeps no bounds.
     public class Mesh : Object
     {
-        public Vector3[] vertices { get; set; } = new Vector3[0];
-        public int[] triangles { get; set; } = new int[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
-        public Bounds bounds { get; set; }
-
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = default(Bounds); return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (var v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-
-        public void RecalculateNormals() { }
+        public Vector3[] vertices { get; set; }
+        public int[] triangles { get; set; }
+        public void RecalculateBounds() { }
     }
 
+    // Nothing is drawn, so no GPU memory is held.
     public sealed class ComputeBuffer
     {
-        public ComputeBuffer(int count, int stride) { this.count = count; this.stride = stride; }
-        public int count { get; }
-        public int stride { get; }
-        public void Release() { }
+        public ComputeBuffer(int count, int stride) { }
     }
 
+    // Nothing is drawn, so gradients keep no keys.
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+        public GradientColorKey(Color col, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public static class QualitySettings
@@ -216,12 +145,12 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        // Records the draw and the camera it was issued for; nothing is drawn.
+        // Records the camera the draw was issued for; nothing is drawn.
         public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds,
             ComputeBuffer bufferWithArgs, int argsOffset, MaterialPropertyBlock properties, ShadowCastingMode castShadows,
             bool receiveShadows, int layer, Camera camera, LightProbeUsage lightProbeUsage)
         {
-            Host.Draws.Add(new Host.Draw { Mesh = mesh, Material = material, Camera = camera, Frame = Time.frameCount });
+            Host.Draws.Add(new Host.Draw { Camera = camera });
         }
     }
 }
