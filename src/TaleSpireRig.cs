@@ -244,11 +244,9 @@ namespace TaleSpireTiltFive
                     board.transform.position = pos;
                 }
 
-                ApplyScale();
                 filter.enabled = plugin.HideHiddenFromPlayers.Value;
                 TileRenderHooks.WideCulling = plugin.WideCulling.Value;
                 PlaceCullCamera();
-                ApplyPreview();
             }
             catch (Exception e)
             {
