@@ -148,6 +148,7 @@ namespace TaleSpireTiltFive
 
             if (CurrentTurn == null)
             {
+                currentTurnKey = null; // looked up again on the next poll
                 return; // a non-board creature's turn, or not seated yet
             }
 

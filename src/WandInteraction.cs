@@ -261,6 +261,7 @@ namespace TaleSpireTiltFive
                     if (!seat.ChipsShown)
                     {
                         seat.ChipSeat = -1;
+                        seat.Mode = Mode.Pointer;
                     }
                 });
                 m.AddButton(kit, () => "Everyone to the table view", () =>
@@ -1064,7 +1065,7 @@ namespace TaleSpireTiltFive
                         Flash(seat, seat.ChipSeat == 0
                             ? SafeName(c) + ": GM only" : (SafeName(c) + ": player " + seat.ChipSeat));
                     }
-                    else if (CanMove(seat, c))
+                    else if (CanMove(seat, c) && !IsHeld(c))
                     {
                         BeginHold(seat, c);
                     }
@@ -1074,7 +1075,7 @@ namespace TaleSpireTiltFive
                         // Two pulses are sent back to back. Whether they are felt apart depends on
                         // the SDK's impulse handling.
                         TryPulse(seat, 0.2f, 0.02f); // two short pulses says "no"
-                        Flash(seat, "Not your mini");
+                        Flash(seat, IsHeld(c) ? "Someone is carrying it" : "Not your mini");
                     }
                     break;
 

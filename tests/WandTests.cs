@@ -98,6 +98,13 @@ namespace TaleSpireTiltFive.Tests
             t.Plugin.RestrictToOwnMinis.Value = false;
             Grab(2, t.Borin);
             Assert.True(t.Borin.IsHeld);
+            // The GM clicking a mini another seat carries leaves it with that seat.
+            Grab(1, t.Borin);
+            Release(2, new Vector3(2.5f, 0f, -2.5f));
+            Devices.SetTrigger(PlayerIndex.One, 0f);
+            Host.Run(0.2f);
+            Assert.False(t.Borin.IsHeld);
+            Assert.Equal(new Vector3(2.5f, 0f, -2.5f), t.Borin.transform.position);
         }
 
         [Fact]
@@ -185,6 +192,13 @@ namespace TaleSpireTiltFive.Tests
             ClickAt(1, Under<Transform>(t, "T5 Chip P2").position);
             ClickAt(1, t.Borin.transform.position + Vector3.up * 0.5f);
             Assert.Equal("Borin: player 2", Flash(t, 1).text);
+            Assert.Contains(t.Borin.CreatureId + "=2", File.ReadAllLines(OwnersFile(t)));
+            // Hiding the chips drops the held chip: the next mini click is a plain pick-up.
+            Table.Press(1, Btn.T5);
+            ClickRow(t, 1, "Seat chips: shown");
+            ClickRow(t, 1, "Close");
+            ClickAt(1, t.Borin.transform.position + Vector3.up * 0.5f);
+            Assert.Contains("Player 1 put 'Borin' ", t.Log);
             Assert.Contains(t.Borin.CreatureId + "=2", File.ReadAllLines(OwnersFile(t)));
 
             t = new Table(t.Game).Load().Board();
