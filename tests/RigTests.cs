@@ -24,9 +24,6 @@ namespace TaleSpireTiltFive.Tests
         private static Camera Eye(int seat, bool left = true) =>
             left ? Glasses.GetLeftEye((PlayerIndex)seat) : Glasses.GetRightEye((PlayerIndex)seat);
 
-        private static TextMesh Flash(Table t, int seat) =>
-            t.Rig.GetComponentsInChildren<TextMesh>(true).Single(x => x.name == "T5 Flash P" + seat);
-
         [Fact]
         public void RigIsBuiltWithItsPartsOnTheGameCamera()
         {
@@ -305,23 +302,23 @@ namespace TaleSpireTiltFive.Tests
             Host.Run(0.5f);
             Assert.True(ring.enabled);
             Near(Table.Flat(t.Aria.transform.position), Table.Flat(ring.GetPosition(0) + ring.GetPosition(24)) / 2f);
-            Assert.Equal("Turn: Aria", Flash(t, 1).text);
-            Assert.False(Flash(t, 2).gameObject.activeSelf);
+            Assert.Equal("Turn: Aria", t.Flash(1).text);
+            Assert.False(t.Flash(2).gameObject.activeSelf);
 
             int pulses = Devices.Impulses.Count(i => i.player == PlayerIndex.Two);
             TaleSpireHost.NextTurn();
             Host.Run(0.8f);
             Near(Table.Flat(t.Borin.transform.position), Table.Flat(ring.GetPosition(0) + ring.GetPosition(24)) / 2f);
-            Assert.Equal("Turn: Borin", Flash(t, 1).text);
-            Assert.True(Flash(t, 2).gameObject.activeSelf);
-            Assert.Equal("Your turn: Borin", Flash(t, 2).text);
+            Assert.Equal("Turn: Borin", t.Flash(1).text);
+            Assert.True(t.Flash(2).gameObject.activeSelf);
+            Assert.Equal("Your turn: Borin", t.Flash(2).text);
             Assert.Equal(pulses + 2, Devices.Impulses.Count(i => i.player == PlayerIndex.Two));
 
             // A creature hidden from the players gets no ring.
             TaleSpireHost.SetInitiative(t.Lurker);
             Host.Run(0.5f);
             Assert.False(ring.enabled);
-            Assert.Equal("Turn: Lurker", Flash(t, 1).text);
+            Assert.Equal("Turn: Lurker", t.Flash(1).text);
             Assert.Empty(Host.Errors);
         }
     }

@@ -25,6 +25,9 @@ namespace TaleSpireTiltFive.Tests
         internal string Log => File.ReadAllText(Path.Combine(Game, "BepInEx", "LogOutput.log"));
         internal TaleSpireRig Rig => UnityEngine.Object.FindObjectOfType<TaleSpireRig>();
         internal Camera Main => Camera.main;
+        // The seat's toast, shown beside its wand.
+        internal TextMesh Flash(int seat) =>
+            Rig.GetComponentsInChildren<TextMesh>(true).Single(x => x.name == "T5 Flash P" + seat);
 
         internal Table(string game = null, bool native = true)
         {

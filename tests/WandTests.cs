@@ -30,8 +30,6 @@ namespace TaleSpireTiltFive.Tests
         static T Under<T>(Table t, string name) where T : Component =>
             t.Rig.GetComponentsInChildren<T>(true).Single(x => x.name == name);
 
-        static TextMesh Flash(Table t, int seat) => Under<TextMesh>(t, "T5 Flash P" + seat);
-
         static GameObject Menu(Table t, int seat) =>
             t.Rig.GetComponentsInChildren<Transform>(true).Single(x => x.name == "T5 Menu P" + seat).gameObject;
 
@@ -86,11 +84,11 @@ namespace TaleSpireTiltFive.Tests
             Devices.Impulses.Clear();
             Grab(2, t.Borin);
             Assert.False(t.Borin.IsHeld);
-            Assert.Equal("Not your mini", Flash(t, 2).text);
-            Assert.True(Flash(t, 2).gameObject.activeSelf);
+            Assert.Equal("Not your mini", t.Flash(2).text);
+            Assert.True(t.Flash(2).gameObject.activeSelf);
             Assert.Equal(2, Devices.Impulses.Count(i => i == (PlayerIndex.Two, 0.2f, 0.02f)));
             // The flash is the seat's own: only its eyes show it.
-            var flash = Flash(t, 2).GetComponent<MeshRenderer>();
+            var flash = t.Flash(2).GetComponent<MeshRenderer>();
             Assert.True(Table.Saw(Glasses.GetLeftEye(PlayerIndex.Two), flash));
             Assert.False(Table.Saw(Glasses.GetLeftEye(PlayerIndex.One), flash));
 
@@ -150,7 +148,7 @@ namespace TaleSpireTiltFive.Tests
             Assert.False(t.Aria.IsHeld);
             Assert.Equal(new Vector3(0.5f, 0f, 0.5f), t.Aria.transform.position);
             Assert.Contains("Player 1's glasses lost: input locked", t.Log);
-            Assert.Equal("Player 1's glasses lost", Flash(t, 2).text);
+            Assert.Equal("Player 1's glasses lost", t.Flash(2).text);
         }
 
         [Fact]
@@ -191,7 +189,7 @@ namespace TaleSpireTiltFive.Tests
             var t = Table.Started();
             ClickAt(1, Under<Transform>(t, "T5 Chip P2").position);
             ClickAt(1, t.Borin.transform.position + Vector3.up * 0.5f);
-            Assert.Equal("Borin: player 2", Flash(t, 1).text);
+            Assert.Equal("Borin: player 2", t.Flash(1).text);
             Assert.Contains(t.Borin.CreatureId + "=2", File.ReadAllLines(OwnersFile(t)));
             // Hiding the chips drops the held chip: the next mini click is a plain pick-up.
             Table.Press(1, Btn.T5);
@@ -235,7 +233,7 @@ namespace TaleSpireTiltFive.Tests
             Assert.Equal(start.z, v[2], 2);
             ClickRow(t, 1, "Gather party at start");
             Host.Run(0.2f);
-            Assert.Equal("Party gathered (2)", Flash(t, 1).text);
+            Assert.Equal("Party gathered (2)", t.Flash(1).text);
             var spots = new[] { t.Aria, t.Borin }.Select(m => m.transform.position).ToArray();
             Assert.NotEqual(spots[0], spots[1]);
             foreach (Vector3 p in spots)
@@ -259,7 +257,7 @@ namespace TaleSpireTiltFive.Tests
             Assert.Equal(("P1", "1d20", false), (tray.Rolls[0].Name, tray.Rolls[0].Roll, tray.Rolls[0].GmOnly));
             Assert.Equal(("GM", "1d20", true), (tray.Rolls[1].Name, tray.Rolls[1].Roll, tray.Rolls[1].GmOnly));
             Assert.All(tray.Rolls, r => Assert.InRange(r.Total, 1, 20));
-            Assert.Equal("Rolling 1d20 (hidden)", Flash(t, 1).text);
+            Assert.Equal("Rolling 1d20 (hidden)", t.Flash(1).text);
 
             var session = t.Rig.GetComponent<SessionFeatures>();
             string done = null;
