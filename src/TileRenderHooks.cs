@@ -33,8 +33,7 @@ namespace TaleSpireTiltFive
         internal static void Install()
         {
             var log = TaleSpireTiltFivePlugin.Log;
-            // Same id string as PluginGuid.
-            harmony = new Harmony("com.evverel.talespire.tiltfive");
+            harmony = new Harmony(TaleSpireTiltFivePlugin.PluginGuid);
 
             // Tile culling: FrustumPlanes.BuildSoaPlanePackets derives planes from a
             // Camera; the prefix swaps in our wide cull camera for TaleSpire's main camera.
