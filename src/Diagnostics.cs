@@ -37,8 +37,7 @@ namespace TaleSpireTiltFive
             bool tracked = false;
             try
             {
-                GlassesHandle h;
-                hasHandle = Player.TryGetGlassesHandle(PlayerIndex.One, out h);
+                hasHandle = Player.TryGetGlassesHandle(PlayerIndex.One, out _);
             }
             catch
             {

@@ -154,8 +154,7 @@ namespace TaleSpireTiltFive
 
             string name = SafeName(CurrentTurn);
             int owner = Wands.OwnerOfCreature(CurrentTurn);
-            bool hidden = false;
-            hidden = PlayerVisibility.IsHiddenFromPlayers(CurrentTurn);
+            bool hidden = PlayerVisibility.IsHiddenFromPlayers(CurrentTurn);
 
             TaleSpireTiltFivePlugin.Log.LogInfo("[turn] " + name + "'s turn" + (owner > 0 ? " (player " + owner + ")" : "") + (hidden ? ", hidden" : "") + ".");
             // The GM seat is always told. The owning player gets a longer toast and two haptic
@@ -202,8 +201,7 @@ namespace TaleSpireTiltFive
             }
 
             CreatureBoardAsset c = CurrentTurn;
-            bool hidden = false;
-            hidden = PlayerVisibility.IsHiddenFromPlayers(c);
+            bool hidden = PlayerVisibility.IsHiddenFromPlayers(c);
 
             // Hidden while the mini is being held by a wand, or while it is hidden from players.
             if (c == null || !c.isActiveAndEnabled || hidden || (Wands != null && Wands.IsHeld(c)))

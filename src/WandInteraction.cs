@@ -1383,8 +1383,7 @@ namespace TaleSpireTiltFive
                 {
                     continue;
                 }
-                bool hidden = false;
-                hidden = PlayerVisibility.IsHiddenFromPlayers(c);
+                bool hidden = PlayerVisibility.IsHiddenFromPlayers(c);
                 if (hidden && !gm)
                 {
                     continue;
