@@ -92,12 +92,12 @@ namespace TaleSpireTiltFive
                     c.targetTexture ? c.targetTexture.width + "x" + c.targetTexture.height : "none",
                     c.transform.position, c.cullingMask));
             // -1 means there is no spectator camera, which is different from 0 components.
-            int scCount = spectator != null ? spectator.GetComponents<TiltFive.SplitStereoCamera>().Length : -1;
+            int splitStereoCount = spectator != null ? spectator.GetComponents<TiltFive.SplitStereoCamera>().Length : -1;
 
             log.LogInfo(
                 "[status] players=[" + string.Join(" ", seats)
                 + "] service=" + service + " handle=" + hasHandle + " connected=" + connected + " tracked=" + tracked
-                + " splitStereo=" + scCount + " "
+                + " splitStereo=" + splitStereoCount + " "
                 + "board=" + (board ? board.transform.position.ToString("F1") + " x" + board.localScale.ToString("0.##") : "null")
                 + " tsCam=" + (tsCam ? tsCam.name + "@" + tsCam.transform.position.ToString("F1") : "null")
                 + " eyes: " + string.Join(" ", eyes));

@@ -29,12 +29,12 @@ namespace TaleSpireTiltFive
 
                 // Without a source layer only the trigger is repointed; the mask and fog keep
                 // their current values.
-                PostProcessLayer source2 = source.GetComponent<PostProcessLayer>();
+                PostProcessLayer srcLayer = source.GetComponent<PostProcessLayer>();
                 layer.volumeTrigger = source.transform;
-                if (source2 != null)
+                if (srcLayer != null)
                 {
-                    layer.volumeLayer = source2.volumeLayer;
-                    layer.fog = source2.fog;
+                    layer.volumeLayer = srcLayer.volumeLayer;
+                    layer.fog = srcLayer.fog;
                 }
             }
             catch (Exception e)

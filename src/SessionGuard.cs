@@ -316,11 +316,11 @@ namespace TaleSpireTiltFive {
             GUILayout.Label("Changes apply live and are saved to the config.");
 
             GUILayout.Label($"Tile size on the board: {p.TileSizeCm.Value:0.00} cm");
-            float v = GUILayout.HorizontalSlider(p.TileSizeCm.Value, 1.5f, 5f);
+            float newSize = GUILayout.HorizontalSlider(p.TileSizeCm.Value, 1.5f, 5f);
             // A change under 0.005 cm is treated as slider noise; accepted values snap to 0.05 cm
             // steps.
-            if (Mathf.Abs(v - p.TileSizeCm.Value) > 0.005f) {
-                p.TileSizeCm.Value = Mathf.Round(v * 20f) / 20f;
+            if (Mathf.Abs(newSize - p.TileSizeCm.Value) > 0.005f) {
+                p.TileSizeCm.Value = Mathf.Round(newSize * 20f) / 20f;
                 Rig?.ApplyScale();
             }
 
@@ -333,14 +333,14 @@ namespace TaleSpireTiltFive {
                 Rig?.SetZoomLive(newZoom);
 
             GUILayout.Label($"Board height: {p.BoardHeight.Value:0.00} tiles");
-            float nh = GUILayout.HorizontalSlider(p.BoardHeight.Value, -2f, 2f);
-            if (Mathf.Abs(nh - p.BoardHeight.Value) > 0.005f)
-                p.BoardHeight.Value = Mathf.Round(nh * 100f) / 100f;
+            float newHeight = GUILayout.HorizontalSlider(p.BoardHeight.Value, -2f, 2f);
+            if (Mathf.Abs(newHeight - p.BoardHeight.Value) > 0.005f)
+                p.BoardHeight.Value = Mathf.Round(newHeight * 100f) / 100f;
 
             GUILayout.Label($"Cull radius: {p.CullRadius.Value:0} tiles (lower = faster, may clip far tiles)");
-            float nc = GUILayout.HorizontalSlider(p.CullRadius.Value, 20f, 200f);
-            if (Mathf.Abs(nc - p.CullRadius.Value) > 0.5f)
-                p.CullRadius.Value = Mathf.Round(nc);
+            float newRadius = GUILayout.HorizontalSlider(p.CullRadius.Value, 20f, 200f);
+            if (Mathf.Abs(newRadius - p.CullRadius.Value) > 0.5f)
+                p.CullRadius.Value = Mathf.Round(newRadius);
 
             GUILayout.Space(6);
             p.FollowCamera.Value = GUILayout.Toggle(p.FollowCamera.Value, " Table board follows the PC camera");
@@ -348,8 +348,8 @@ namespace TaleSpireTiltFive {
             bool wide = GUILayout.Toggle(p.WideCulling.Value, " Wide culling (render tiles outside the PC view)");
             if (wide != p.WideCulling.Value) p.WideCulling.Value = wide;
 
-            bool prev = GUILayout.Toggle(p.ShowPreview.Value, " Corner preview of a player's view");
-            if (prev != p.ShowPreview.Value) { p.ShowPreview.Value = prev; Rig?.ApplyPreview(); }
+            bool preview = GUILayout.Toggle(p.ShowPreview.Value, " Corner preview of a player's view");
+            if (preview != p.ShowPreview.Value) { p.ShowPreview.Value = preview; Rig?.ApplyPreview(); }
 
             bool ov = GUILayout.Toggle(showOverlay, " Frame-time overlay (F3)");
             if (ov != showOverlay) { showOverlay = ov; p.ShowOverlay.Value = ov; }

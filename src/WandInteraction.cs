@@ -384,8 +384,8 @@ namespace TaleSpireTiltFive
                 // This is how long the seat has been lost. A lost tracking pose alone, with
                 // glasses and wand still connected, never sets DroppedOut. It only hides the rig
                 // once RigGraceSec (1.5 s) has passed.
-                float out_ = now - seat.LostSince;
-                if (seat.Active && (!headOk || !wandOk) && out_ > DropoutSec && !seat.DroppedOut)
+                float lostFor = now - seat.LostSince;
+                if (seat.Active && (!headOk || !wandOk) && lostFor > DropoutSec && !seat.DroppedOut)
                 {
                     seat.DroppedOut = true;
                     // The carried mini goes back to where it was picked up before input locks, so
@@ -398,7 +398,7 @@ namespace TaleSpireTiltFive
                 {
                     pcBanner = "Player " + seat.Number + "'s " + (seat.LostWhat ?? "wand") + " lost";
                 }
-                if (out_ > RigGraceSec)
+                if (lostFor > RigGraceSec)
                 {
                     HideAll(seat);
                 }
@@ -837,10 +837,10 @@ namespace TaleSpireTiltFive
         {
             bool gm = IsGm(seat);
 
-            CreatureBoardAsset visibleNearest = null;   // nearest direct hit
-            CreatureBoardAsset offset = null;           // nearest hit within the margin
+            CreatureBoardAsset directNearest = null;    // nearest direct hit
+            CreatureBoardAsset marginNearest = null;    // nearest hit within the margin
             hitDistance = float.MaxValue;
-            float offsetDepth = float.MaxValue;
+            float marginDepth = float.MaxValue;
             float graceRadius = FallbackCm * wpc;
 
             foreach (CreatureBoardAsset c in creatures)
@@ -865,26 +865,26 @@ namespace TaleSpireTiltFive
                     if (t < hitDistance)
                     {
                         hitDistance = t;
-                        visibleNearest = c;
+                        directNearest = c;
                     }
                 }
-                else if (visibleNearest == null && RayVsVerticalCapsule(ray, basePos, radius * 1.15f + graceRadius, height, out float t2) && t2 < offsetDepth)
+                else if (directNearest == null && RayVsVerticalCapsule(ray, basePos, radius * 1.15f + graceRadius, height, out float t2) && t2 < marginDepth)
                 {
-                    offsetDepth = t2;
-                    offset = c;
+                    marginDepth = t2;
+                    marginNearest = c;
                 }
             }
 
-            direct = visibleNearest != null;
+            direct = directNearest != null;
             if (direct)
             {
-                return visibleNearest;
+                return directNearest;
             }
             // With no direct hit, hitDistance becomes the margin depth, which is float.MaxValue
             // when nothing was in range either. UpdateTargets only uses it when a mini is
             // returned.
-            hitDistance = offsetDepth;
-            return offset;
+            hitDistance = marginDepth;
+            return marginNearest;
         }
 
         static void GetCapsule(CreatureBoardAsset c, out Vector3 basePos, out float radius, out float height)
