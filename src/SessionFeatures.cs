@@ -178,7 +178,7 @@ namespace TaleSpireTiltFive
         /// Kept out of line so that a missing TaleSpire initiative type only makes this call throw,
         /// which PollTurn catches, instead of the method that calls it.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)] // it references TaleSpire's initiative types
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string CurrentTurnCreatureKey()
         {
             List<QueueElement> queue = InitiativeManager.TurnQueueList;
@@ -230,7 +230,7 @@ namespace TaleSpireTiltFive
 
             // sin(4t) repeats every 2π/4 ≈ 1.57 s, which is about 0.64 Hz. pulse swings 0..1, so
             // alpha goes 0.55..1 and the width goes 0.05..0.08 tiles.
-            float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 4f); // ~0.64 Hz
+            float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 4f);
             Color col = new Color(1f, 0.82f, 0.25f, 0.55f + 0.45f * pulse);
             turnRing.startColor = turnRing.endColor = col;
             turnRing.widthMultiplier = (0.05f + 0.03f * pulse) * tile;
@@ -358,7 +358,7 @@ namespace TaleSpireTiltFive
 
                 // One mini per frame, and a mini that throws is skipped instead of ending the
                 // gather.
-                yield return null; // one mini per frame
+                yield return null;
             }
 
             TaleSpireTiltFivePlugin.Log.LogInfo("[start] gathered " + moved + " of " + party.Count + " party mini(s) at the start.");
@@ -468,7 +468,7 @@ namespace TaleSpireTiltFive
             string url = "talespire://dice/" + Uri.EscapeDataString(name) + ":" + roll;
             // C# forbids yield inside a try that has a catch, so the error is stored and handled
             // after the try.
-            string err = null; // no yield inside the try/catch (CS1626): record the error, wait, then act
+            string err = null;
             try
             {
                 LoadDice(url);
@@ -486,7 +486,7 @@ namespace TaleSpireTiltFive
 
             // Waiting two frames gives the tray time to build the dice from the URL before the
             // throw.
-            yield return null; // let the tray build the dice before throwing them
+            yield return null;
             yield return null;
             try
             {
