@@ -451,7 +451,7 @@ namespace TaleSpireTiltFive
         /// <summary>
         /// Roll a dice expression in the dice tray for everyone (gmHidden=true: GM's eyes only). If the
         /// throw can't be done, the dice are still loaded in the tray and you throw from there.
-        /// Returns a short toast for the chat overlay.
+        /// Returns a short toast for the wand flash.
         /// </summary>
         internal IEnumerator Roll(string roll, string label, bool gmHidden, Action<string> done)
         {

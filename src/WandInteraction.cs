@@ -124,7 +124,7 @@ namespace TaleSpireTiltFive
         internal int PlayerCount = 4;
 
         // When on (default), every seat's ray points from the glasses through the
-        // wand tip; off uses the wand's own direction. Settings > Wand aim.
+        // wand tip; off uses the wand's own direction. Config: Players.PointerFromEyes.
         internal System.Func<bool> HeadThroughTip = () => true;
 
         // When on, a player seat may move only the minis it owns.
