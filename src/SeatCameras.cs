@@ -12,6 +12,8 @@ namespace TaleSpireTiltFive
 
         internal static int Count => eyeSeat.Count;
 
+        internal static IEnumerable<Camera> Eyes => eyeSeat.Keys;
+
         internal static void Refresh(int playerCount)
         {
             eyeSeat.Clear();

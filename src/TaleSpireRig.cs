@@ -278,18 +278,7 @@ namespace TaleSpireTiltFive
             {
                 SeatCameras.Refresh(players);
                 TileRenderHooks.EyeCameras.Clear();
-                for (int p = 1; p <= players; p++)
-                {
-                    try
-                    {
-                        if (!Player.IsConnected((PlayerIndex)p)) continue;
-                        var left = Glasses.GetLeftEye((PlayerIndex)p);
-                        var right = Glasses.GetRightEye((PlayerIndex)p);
-                        if (left != null) TileRenderHooks.EyeCameras.Add(left);
-                        if (right != null) TileRenderHooks.EyeCameras.Add(right);
-                    }
-                    catch { }
-                }
+                TileRenderHooks.EyeCameras.AddRange(SeatCameras.Eyes);
 
                 seenEyes.RemoveWhere(c => c == null);
                 foreach (var eye in TileRenderHooks.EyeCameras)
