@@ -39,7 +39,7 @@ namespace TaleSpireTiltFive
         /// has no entry.
         /// </summary>
         private readonly Dictionary<Camera, List<(CameraEvent, CommandBuffer)>> boxBuffers = new Dictionary<Camera, List<(CameraEvent, CommandBuffer)>>();
-        private static readonly CameraEvent[] AllEvents = (CameraEvent[])Enum.GetValues(typeof(CameraEvent));
+        internal static readonly CameraEvent[] AllEvents = (CameraEvent[])Enum.GetValues(typeof(CameraEvent));
         private float nextRefresh;
         // Seat of the GM; the GM's glasses see everything.
         internal Func<int> GmSeat = () => 1;

@@ -5,7 +5,6 @@ using System.Linq;
 using BepInEx.Logging;
 using TiltFive;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
 
 namespace TaleSpireTiltFive
@@ -20,7 +19,6 @@ namespace TaleSpireTiltFive
     internal class TaleSpireRig : MonoBehaviour, IRigControl, ITable
     {
         private const string Unavailable = "! levels unavailable: TaleSpire's cut plane isn't reachable";
-        private static readonly CameraEvent[] AllEvents = (CameraEvent[])Enum.GetValues(typeof(CameraEvent));
 
         private TaleSpireTiltFivePlugin plugin;
         private Camera tsCam;
@@ -313,7 +311,7 @@ namespace TaleSpireTiltFive
             {
                 // The same buffer objects, under the same event, so TaleSpire's updates to them
                 // show in the glasses too.
-                foreach (var evt in AllEvents)
+                foreach (var evt in HiddenCreatureFilter.AllEvents)
                     foreach (var buffer in tsCam.GetCommandBuffers(evt))
                         eye.AddCommandBuffer(evt, buffer);
                 if (plugin.VerboseDiagnostics.Value)
